@@ -6,6 +6,7 @@
  */
 #include <stdint.h>
 #include <stdio.h>
+#include <unistd.h>
 
 /* SHELLEXECUTEINFO as PicView declares it; its strings are UTF-16. */
 typedef struct
@@ -27,39 +28,48 @@ typedef struct
     void *hProcess;
 } SHELLEXECUTEINFO;
 
-/* Writes a UTF-16 string as UTF-8. */
-static void put_utf16(const uint16_t *s)
+/* Appends a UTF-16 string as UTF-8 to the line; returns the new end. */
+static char *put_utf16(char *out, char *end, const uint16_t *s)
 {
-    while (s && *s)
+    while (s && *s && out + 4 < end)
     {
         uint32_t c = *s++;
         if (c >= 0xD800 && c < 0xDC00 && *s >= 0xDC00 && *s < 0xE000)
             c = 0x10000 + ((c - 0xD800) << 10) + (*s++ - 0xDC00);
-        if (c < 0x80) fputc(c, stderr);
-        else if (c < 0x800) fprintf(stderr, "%c%c", 0xC0 | c >> 6, 0x80 | (c & 0x3F));
-        else if (c < 0x10000) fprintf(stderr, "%c%c%c", 0xE0 | c >> 12, 0x80 | (c >> 6 & 0x3F), 0x80 | (c & 0x3F));
-        else fprintf(stderr, "%c%c%c%c", 0xF0 | c >> 18, 0x80 | (c >> 12 & 0x3F), 0x80 | (c >> 6 & 0x3F), 0x80 | (c & 0x3F));
+        if (c < 0x80) *out++ = c;
+        else if (c < 0x800) { *out++ = 0xC0 | c >> 6; *out++ = 0x80 | (c & 0x3F); }
+        else if (c < 0x10000) { *out++ = 0xE0 | c >> 12; *out++ = 0x80 | (c >> 6 & 0x3F); *out++ = 0x80 | (c & 0x3F); }
+        else { *out++ = 0xF0 | c >> 18; *out++ = 0x80 | (c >> 12 & 0x3F); *out++ = 0x80 | (c >> 6 & 0x3F); *out++ = 0x80 | (c & 0x3F); }
     }
+    return out;
+}
+
+/* Writes one whole line to standard error at once, so that other writers don't cut into it. */
+static void put_line(const char *line, size_t length)
+{
+    if (write(2, line, length) < 0) return;
 }
 
 int ShowWindow(void *handle, int command)
 {
-    fprintf(stderr, "ShowWindow\n");
+    put_line("ShowWindow\n", 11);
     return 1;
 }
 
 int SetForegroundWindow(void *handle)
 {
-    fprintf(stderr, "SetForegroundWindow\n");
+    put_line("SetForegroundWindow\n", 20);
     return 1;
 }
 
 int ShellExecuteEx(SHELLEXECUTEINFO *info)
 {
-    fprintf(stderr, "ShellExecuteEx ");
-    put_utf16(info->lpVerb);
-    fputc(' ', stderr);
-    put_utf16(info->lpFile);
-    fputc('\n', stderr);
+    char line[8192], *end = line + sizeof line - 1;
+    char *out = line + sprintf(line, "ShellExecuteEx ");
+    out = put_utf16(out, end, info->lpVerb);
+    *out++ = ' ';
+    out = put_utf16(out, end, info->lpFile);
+    *out++ = '\n';
+    put_line(line, out - line);
     return 1;
 }
