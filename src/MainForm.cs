@@ -629,10 +629,11 @@ namespace PicView
         bool InCurrentFolder(string path)
         {
             if (path == null || currentDir == null) return false;
-            string dir = (System.IO.Path.GetDirectoryName(path) ?? "").TrimEnd('\\');
-            string cur = currentDir.TrimEnd('\\');
+            char sep = System.IO.Path.DirectorySeparatorChar;
+            string dir = (System.IO.Path.GetDirectoryName(path) ?? "").TrimEnd(sep);
+            string cur = currentDir.TrimEnd(sep);
             return dir.Equals(cur, StringComparison.OrdinalIgnoreCase) ||
-                   dir.StartsWith(cur + "\\", StringComparison.OrdinalIgnoreCase);
+                   dir.StartsWith(cur + sep, StringComparison.OrdinalIgnoreCase);
         }
 
         static string QueryValue(Uri uri, string key)

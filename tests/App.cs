@@ -58,7 +58,7 @@ namespace PicView.Tests
             return Process.Start(info);
         }
 
-        /// <summary>Waits for the page load and answers ready; returns the navigate line.</summary>
+        /// <summary>Starts PicView, waits for the page load, answers ready and waits for the settings.</summary>
         public static App Ready(string path, string dataHome = null)
         {
             var app = new App(path, dataHome);

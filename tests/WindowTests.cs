@@ -184,12 +184,17 @@ namespace PicView.Tests
         {
             string dir = App.NewFolder();
             File.WriteAllBytes(Path.Combine(dir, "a.gif"), LoopPatcherTests.Gif(3));
-            using (var app = App.Ready(dir))
+            string sub = Path.Combine(dir, "sub", "b.gif");
+            Directory.CreateDirectory(Path.GetDirectoryName(sub));
+            File.WriteAllBytes(sub, LoopPatcherTests.Gif(3));
+            using (var app = App.Ready(dir + "/"))
             {
                 string show = app.WaitFor("\"type\":\"show\"");
                 app.Send(Regex.Match(show, "\"url\":\"(https://app.picview.invalid/loop[^\"]+)\"").Groups[1].Value);
                 Assert.Equal("response 200 image/gif " + Convert.ToBase64String(LoopPatcherTests.Gif(0)), app.WaitFor("^response "));
                 app.Send(Regex.Match(show, "\"raw\":\"(https://app.picview.invalid/raw[^\"]+)\"").Groups[1].Value);
+                Assert.Equal("response 200 image/gif " + Convert.ToBase64String(LoopPatcherTests.Gif(3)), app.WaitFor("^response "));
+                app.Send("https://app.picview.invalid/raw?p=" + Uri.EscapeDataString(sub));
                 Assert.Equal("response 200 image/gif " + Convert.ToBase64String(LoopPatcherTests.Gif(3)), app.WaitFor("^response "));
                 app.Send("https://app.picview.invalid/raw?p=" + Uri.EscapeDataString(Path.Combine(App.Folder("x.gif"), "x.gif")));
                 app.WaitFor("^response 404 - $");
