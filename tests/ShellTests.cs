@@ -22,18 +22,5 @@ namespace PicView.Tests
                 Assert.Equal("ShellExecuteEx properties " + file, app.WaitForError("^ShellExecuteEx"));
             }
         }
-
-        [Fact]
-        public void ASecondLaunchBringsTheWindowToTheFront()
-        {
-            string dir = App.Folder("a.jpg");
-            using (var app = App.Ready(dir))
-            {
-                app.WaitFor("\"type\":\"show\"");
-                using (var second = App.Start(Path.Combine(dir, "a.jpg"), app.DataHome))
-                    Assert.True(second.WaitForExit(10000));
-                app.WaitForError("^SetForegroundWindow$");
-            }
-        }
     }
 }

@@ -53,7 +53,7 @@ namespace PicView.Tests
         }
 
         [Fact]
-        public void ASecondLaunchHandsItsFileToTheRunningWindow()
+        public void ASecondLaunchHandsItsFileToTheRunningWindowAndBringsItToTheFront()
         {
             string dir = App.Folder("a.jpg", "b.jpg");
             using (var app = App.Ready(dir))
@@ -62,6 +62,7 @@ namespace PicView.Tests
                 using (var second = App.Start(Path.Combine(dir, "b.jpg"), app.DataHome))
                     Assert.True(second.WaitForExit(10000));
                 app.WaitFor("\"type\":\"show\".*\"name\":\"b.jpg\"");
+                app.WaitForError("^SetForegroundWindow$");
             }
         }
     }
