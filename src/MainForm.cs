@@ -733,8 +733,9 @@ namespace PicView
             scanVersion++;
             if (Directory.Exists(path))
             {
-                // Trimmed so InCurrentFolder compares like with like.
-                currentDir = path.TrimEnd('\\');
+                // Trimmed so InCurrentFolder compares like with like; a drive root keeps its
+                // backslash, as "C:" alone names the current folder on that drive.
+                currentDir = path.Length > System.IO.Path.GetPathRoot(path).Length ? path.TrimEnd('\\') : path;
                 files = Media.ScanFolder(path, ScanOptions());
                 index = 0;
                 if (files.Count > 0) ShowCurrent(); else ShowWelcome();
