@@ -82,11 +82,11 @@ namespace PicView
                 // block at 781 into a 5000-byte file yields 5019 bytes, with the old tail shifted
                 // right by 19.
                 if (p.Offset > b.Length) return b;
-                byte[] o = new byte[b.Length + p.Data.Length];
-                Buffer.BlockCopy(b, 0, o, 0, (int)p.Offset);
-                Buffer.BlockCopy(p.Data, 0, o, (int)p.Offset, p.Data.Length);
-                Buffer.BlockCopy(b, (int)p.Offset, o, (int)p.Offset + p.Data.Length, b.Length - (int)p.Offset);
-                return o;
+                byte[] spliced = new byte[b.Length + p.Data.Length];
+                Buffer.BlockCopy(b, 0, spliced, 0, (int)p.Offset);
+                Buffer.BlockCopy(p.Data, 0, spliced, (int)p.Offset, p.Data.Length);
+                Buffer.BlockCopy(b, (int)p.Offset, spliced, (int)p.Offset + p.Data.Length, b.Length - (int)p.Offset);
+                return spliced;
             }
         }
 
@@ -144,7 +144,7 @@ namespace PicView
                     s.Position = 0;
                     if (ReadExact(s, brands, (int)ftypSz))
                     {
-                        string bs = System.Text.Encoding.ASCII.GetString(brands, 8, (int)ftypSz - 8);
+                        string bs = Encoding.ASCII.GetString(brands, 8, (int)ftypSz - 8);
                         if (bs.Contains("avif") || bs.Contains("avis"))
                             r.Mime = "image/avif";
                         // Only the "avis" brand marks the file animated; AVIF files never receive
@@ -167,7 +167,7 @@ namespace PicView
             long pos = 13 + ((packed & 0x80) != 0 ? 3L * (1 << ((packed & 0x07) + 1)) : 0);
             // This position, just before the first block after the header, is where a loop block
             // is inserted when none exists.
-            long firstImageOff = pos;
+            long firstBlockOff = pos;
             s.Position = pos;
             int frames = 0;
             byte[] tag = new byte[11];
@@ -181,7 +181,7 @@ namespace PicView
                     // Reaching a second image descriptor means no loop extension appeared before
                     // it, so the file counts as animated and gets the block inserted.
                     if (frames >= 2)
-                    { r.Animated = true; r.Patch = new Patch { Offset = firstImageOff, Data = NetscapeLoopForever, Insert = true }; return; }
+                    { r.Animated = true; r.Patch = new Patch { Offset = firstBlockOff, Data = NetscapeLoopForever, Insert = true }; return; }
                     byte[] d = new byte[9];
                     if (!ReadExact(s, d, 9)) return;
                     // Bit 0x80 of the descriptor's last packed byte flags a local colour table,
@@ -279,13 +279,13 @@ namespace PicView
                 else if (id == "ANIM")
                 {
                     s.Seek(4, SeekOrigin.Current); // 4 bg colour
-                    long lo = s.Position;
-                    int a = s.ReadByte(), c = s.ReadByte();
-                    if (a < 0 || c < 0) return;     // truncated loop-count field
+                    long off = s.Position;
+                    int lo = s.ReadByte(), hi = s.ReadByte();
+                    if (lo < 0 || hi < 0) return;     // truncated loop-count field
                     r.Animated = true;
                     // The two-byte loop count follows the 4-byte background colour. Zero already
                     // means forever, so only a nonzero count is patched.
-                    if (a != 0 || c != 0) r.Patch = new Patch { Offset = lo, Data = new byte[] { 0, 0 } };
+                    if (lo != 0 || hi != 0) r.Patch = new Patch { Offset = off, Data = new byte[] { 0, 0 } };
                     return;
                 }
                 else if (id == "VP8 " || id == "VP8L" || id == "ANMF") return;
@@ -319,11 +319,11 @@ namespace PicView
                     if (body[8] == 0 && body[9] == 0 && body[10] == 0 && body[11] == 0) return;
                     body[8] = body[9] = body[10] = body[11] = 0;
                     uint crc = Crc32(body, 0, 12);
-                    byte[] o2 = new byte[] { 0, 0, 0, 0,
+                    byte[] playCountAndCrc = new byte[] { 0, 0, 0, 0,
                         (byte)(crc >> 24), (byte)(crc >> 16), (byte)(crc >> 8), (byte)crc };
                     // Offset skips the 8-byte chunk header and the 4-byte frame count. The 8 bytes
                     // written replace the play count and the CRC that directly follows it.
-                    r.Patch = new Patch { Offset = o + 8 + 4, Data = o2 };
+                    r.Patch = new Patch { Offset = o + 8 + 4, Data = playCountAndCrc };
                     return;
                 }
                 // Advances by header, data and CRC; a length of 8 moves 20 bytes.
