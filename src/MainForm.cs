@@ -464,11 +464,10 @@ namespace PicView
                 case "copyfile":
                     WithCurrent(delegate(string p)
                     {
-                        // A local list that shadows the field; it puts the one path on the
-                        // clipboard as a file drop.
-                        var files = new StringCollection();
-                        files.Add(p);
-                        Clipboard.SetFileDropList(files);
+                        // Puts the one path on the clipboard as a file drop.
+                        var dropList = new StringCollection();
+                        dropList.Add(p);
+                        Clipboard.SetFileDropList(dropList);
                     });
                     break;
                 case "copypath":
