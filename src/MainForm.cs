@@ -603,7 +603,7 @@ namespace PicView
                 // no-store keeps WebView2 from reusing old bytes; the CORS header lets the
                 // file-origin page read the response from the virtual origin.
                 e.Response = env.CreateWebResourceResponse(new System.IO.MemoryStream(data), 200, "OK",
-                    "Content-Type: " + mime + "\r\nCache-Control: no-store\r\nAccess-Control-Allow-Origin: *");
+                    "Content-Type: " + mime + "\r\nCache-Control: no-store\r\n" + Cors);
             }
             catch
             {
@@ -616,7 +616,7 @@ namespace PicView
         }
 
         /// <summary>
-        /// CORS header sent with the 404 responses.
+        /// CORS header sent with every response of the virtual origin.
         /// </summary>
         const string Cors = "Access-Control-Allow-Origin: *";
 
