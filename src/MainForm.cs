@@ -144,7 +144,7 @@ namespace PicView
             this.startPath = path;
             // Must run before ViewerAddress, because the address carries langCode.
             UpdateLanguage();
-            viewerUrl = Media.FileUrl(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "web", "viewer.html"));
+            viewerUrl = Media.FileUrl(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "web", "viewer.html"));
 
             Text = TITLE;
             BackColor = Background;
@@ -236,7 +236,7 @@ namespace PicView
                 Directory.CreateDirectory(dataDir);
                 // Lets videos start playing without a click inside the page.
                 var opts = new CoreWebView2EnvironmentOptions("--autoplay-policy=no-user-gesture-required");
-                var env = await CoreWebView2Environment.CreateAsync(null, System.IO.Path.Combine(dataDir, "WebView2"), opts);
+                var env = await CoreWebView2Environment.CreateAsync(null, Path.Combine(dataDir, "WebView2"), opts);
                 await web.EnsureCoreWebView2Async(env);
             }
             catch (WebView2RuntimeNotFoundException)
@@ -602,7 +602,7 @@ namespace PicView
                 });
                 // no-store keeps WebView2 from reusing old bytes; the CORS header lets the
                 // file-origin page read the response from the virtual origin.
-                e.Response = env.CreateWebResourceResponse(new System.IO.MemoryStream(data), 200, "OK",
+                e.Response = env.CreateWebResourceResponse(new MemoryStream(data), 200, "OK",
                     "Content-Type: " + mime + "\r\nCache-Control: no-store\r\n" + Cors);
             }
             catch
@@ -628,8 +628,8 @@ namespace PicView
         bool InCurrentFolder(string path)
         {
             if (path == null || currentDir == null) return false;
-            char sep = System.IO.Path.DirectorySeparatorChar;
-            string dir = (System.IO.Path.GetDirectoryName(path) ?? "").TrimEnd(sep);
+            char sep = Path.DirectorySeparatorChar;
+            string dir = (Path.GetDirectoryName(path) ?? "").TrimEnd(sep);
             string cur = currentDir.TrimEnd(sep);
             return dir.Equals(cur, StringComparison.OrdinalIgnoreCase) ||
                    dir.StartsWith(cur + sep, StringComparison.OrdinalIgnoreCase);
@@ -690,7 +690,7 @@ namespace PicView
             // Videos get a direct file URL. WIC-only formats get the wic address and no fallback.
             // Other files are probed only if animatable: they get the loop address when patching
             // is needed and the direct file URL otherwise, always with a wic fallback.
-            string ext = System.IO.Path.GetExtension(path);
+            string ext = Path.GetExtension(path);
             var s = new Source();
             if (Media.Video.Contains(ext)) { s.Kind = "video"; s.Url = Media.FileUrl(path); return s; }
             if (Media.Wic.Contains(ext))
@@ -725,7 +725,7 @@ namespace PicView
         /// </summary>
         void OpenPath(string path)
         {
-            try { path = System.IO.Path.GetFullPath(path); }
+            try { path = Path.GetFullPath(path); }
             catch { return; }
 
             // Makes any running rescan of the previous folder discard its result.
@@ -734,7 +734,7 @@ namespace PicView
             {
                 // Trimmed so InCurrentFolder compares like with like; a drive root keeps its
                 // backslash, as "C:" alone names the current folder on that drive.
-                currentDir = path.Length > System.IO.Path.GetPathRoot(path).Length ? path.TrimEnd('\\') : path;
+                currentDir = path.Length > Path.GetPathRoot(path).Length ? path.TrimEnd('\\') : path;
                 files = Media.ScanFolder(path, ScanOptions());
                 index = 0;
                 if (files.Count > 0) ShowCurrent(); else ShowWelcome();
@@ -746,7 +746,7 @@ namespace PicView
                 if (files.Count == 0) ShowWelcome();
                 return;
             }
-            currentDir = System.IO.Path.GetDirectoryName(path);
+            currentDir = Path.GetDirectoryName(path);
             files = new List<string> { path };
             index = 0;
             ShowCurrent();
@@ -831,7 +831,7 @@ namespace PicView
             if (settings.On("confirmDelete", true))
             {
                 var result = MessageBox.Show(this,
-                    Txt("hDelAsk", "Move “{0}” to the Recycle Bin?").Replace("{0}", System.IO.Path.GetFileName(path)),
+                    Txt("hDelAsk", "Move “{0}” to the Recycle Bin?").Replace("{0}", Path.GetFileName(path)),
                     TITLE, MessageBoxButtons.YesNo, MessageBoxIcon.Question);
                 web.Focus();
                 if (result != DialogResult.Yes) return;
@@ -950,7 +950,7 @@ namespace PicView
             UpdateTitle();
 
             // Animated files (Raw set) and videos are never probed.
-            bool probeMotion = src.Kind == "image" && src.Raw == null && Media.MotionCapable.Contains(System.IO.Path.GetExtension(path));
+            bool probeMotion = src.Kind == "image" && src.Raw == null && Media.MotionCapable.Contains(Path.GetExtension(path));
 
             var sb = new StringBuilder(640);
             sb.Append("{\"type\":\"show\"");
@@ -959,7 +959,7 @@ namespace PicView
             sb.Append(",\"url\":").Append(Json(src.Url));
             sb.Append(",\"fallback\":").Append(src.Fallback != null ? Json(src.Fallback) : "null");
             sb.Append(",\"raw\":").Append(src.Raw != null ? Json(src.Raw) : "null");
-            sb.Append(",\"name\":").Append(Json(System.IO.Path.GetFileName(path)));
+            sb.Append(",\"name\":").Append(Json(Path.GetFileName(path)));
             sb.Append(",\"index\":").Append(index);
             sb.Append(",\"count\":").Append(files.Count);
             sb.Append(",\"bytes\":").Append(bytes.ToString(CultureInfo.InvariantCulture));
@@ -1026,7 +1026,7 @@ namespace PicView
         {
             // Example: "b.jpg  (3/12) – PicView", or "b.jpg – PicView" for a single file.
             if (files.Count == 0) { Text = TITLE; return; }
-            string name = System.IO.Path.GetFileName(files[index]);
+            string name = Path.GetFileName(files[index]);
             Text = files.Count > 1 ? name + "  (" + (index + 1) + "/" + files.Count + ") – " + TITLE : name + " – " + TITLE;
         }
 
@@ -1096,7 +1096,7 @@ namespace PicView
         // Zeile aus fünf Feldern: maximiert;links;oben;Breite;Höhe.
         // -----------------------------------------------------------------
 
-        string WindowStateFile { get { return System.IO.Path.Combine(dataDir, "window.txt"); } }
+        string WindowStateFile { get { return Path.Combine(dataDir, "window.txt"); } }
 
         /// <summary>
         /// Defaults to the middle three quarters of the primary working area, maximized: a
