@@ -170,6 +170,7 @@ namespace Microsoft.Web.WebView2.Core
         readonly Control owner;
         readonly List<string> filters = new List<string>();
         Thread reader;
+        readonly Queue<string> pending = new Queue<string>();
 
         internal CoreWebView2(Control owner, CoreWebView2Environment environment)
         {
@@ -225,8 +226,10 @@ namespace Microsoft.Web.WebView2.Core
             string line;
             while ((line = input.ReadLine()) != null)
             {
-                string l = line;
-                try { owner.BeginInvoke(new Action(delegate { OnInput(l); })); }
+                // Mono may run calls posted from another thread out of order, so each call takes
+                // the oldest line read.
+                lock (pending) pending.Enqueue(line);
+                try { owner.BeginInvoke(new Action(delegate { string next; lock (pending) next = pending.Dequeue(); OnInput(next); })); }
                 catch (InvalidOperationException) { return; }   // the window is gone
             }
         }
